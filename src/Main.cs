@@ -93,9 +93,8 @@ namespace OpenedDoorsDontBlockLight
                 // A fully open door returns dist unchanged, and a shut but tracked door returns
                 // growRadius.
                 var visualTicksOpen = door.Get_visualTicksOpen();
-                var rate = Mathf.Clamp01((float)visualTicksOpen / (float)door.TicksToOpenNow);
-                var changeDist = Mathf.RoundToInt(Mathf.Lerp(growRadius, dist, rate));
-                return changeDist;
+                var rate = Mathf.Clamp01((float)visualTicksOpen / door.TicksToOpenNow);
+                return Mathf.RoundToInt(Mathf.Lerp(growRadius, dist, rate));
             }
             return dist;
         }
