@@ -4,7 +4,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using RimWorld;
 using Verse;
 
@@ -13,10 +12,7 @@ if (args.Length < 1 || !File.Exists(args[0]))
     Console.Error.WriteLine(args.Length < 1 ? "usage: example <layout file>" : $"no such file: {args[0]}");
     return 1;
 }
-foreach (var type in Assembly.Load("OpenedDoorsDontBlockLight").GetTypes().Where(t => t.IsDefined(typeof(StaticConstructorOnStartupAttribute))))
-{
-    RuntimeHelpers.RunClassConstructor(type.TypeHandle);
-}
+Startup.RunStaticConstructors(Assembly.Load("OpenedDoorsDontBlockLight"));
 var rows = File.ReadAllLines(args[0]);
 var map = new Map(rows);
 var doors = map.things.OfType<Building_Door>().ToList();

@@ -3,12 +3,25 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using RimWorld;
 
 namespace Verse
 {
     public class StaticConstructorOnStartupAttribute : Attribute { }
+
+    public static class Startup
+    {
+        /// <summary>The host's start: runs the static constructor of every marked class in the mod.</summary>
+        public static void RunStaticConstructors(Assembly mod)
+        {
+            foreach (var type in mod.GetTypes().Where(t => t.IsDefined(typeof(StaticConstructorOnStartupAttribute), false)))
+            {
+                RuntimeHelpers.RunClassConstructor(type.TypeHandle);
+            }
+        }
+    }
 
     public struct IntVec3
     {

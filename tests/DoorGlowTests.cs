@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using OpenedDoorsDontBlockLight;
 using RimWorld;
 using Verse;
@@ -10,10 +9,7 @@ public class DoorGlowTests
 {
     static DoorGlowTests()
     {
-        foreach (var type in typeof(DoorGlowGridManager).Assembly.GetTypes().Where(t => t.IsDefined(typeof(StaticConstructorOnStartupAttribute), false)))
-        {
-            RuntimeHelpers.RunClassConstructor(type.TypeHandle);
-        }
+        Startup.RunStaticConstructors(typeof(DoorGlowGridManager).Assembly);
     }
 
     // Lamp (radius 6) at x 0, door at x 2; ticks are aligned so the manager refreshes on every fifth.
